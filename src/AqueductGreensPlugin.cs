@@ -89,6 +89,8 @@ namespace AqueductGreens
             // is filed under.
             LoadMenuPresentation();
             AddToggle(_enabled);
+            AddToggle(_testCommands);
+            AddToggle(_logRolls);
             On.RoR2.MasterDropDroplet.DropItems += DropGuardianItems;
             On.RoR2.PickupDropletController.CreatePickupDroplet_CreatePickupInfo_Vector3_Vector3 += RedirectTestLoot;
             SceneDirector.onPrePopulateSceneServer += BeginScene;

@@ -159,7 +159,7 @@ namespace AqueductGreens
             return Equals(value, _baseQuality) ? "base quality" : value.ToString() ?? "unknown";
         }
 
-        internal IEnumerable<(string quality, bool variant, bool enabled)> InspectVariants(ItemIndex baseItem)
+        internal IEnumerable<(string Tier, bool Registered, bool RuleEnabled)> InspectVariants(ItemIndex baseItem)
         {
             if (!Installed || !CanInspectVariants) yield break;
             foreach (var name in new[] { "Uncommon", "Rare", "Epic", "Legendary" })
