@@ -13,7 +13,7 @@ using UnityEngine.AddressableAssets;
 namespace RoR2
 {
     public enum ItemIndex { None = -1 }
-    public enum ItemTier { Tier1, Tier2, Tier3, Lunar, Boss, NoTier }
+    public enum ItemTier { Tier1, Tier2, Tier3 }
 
     public class ItemDef : ScriptableObject
     {
@@ -94,7 +94,6 @@ namespace RoR2
 
     public class PickupDef
     {
-        public PickupIndex pickupIndex;
         public ItemIndex itemIndex;
         public string nameToken, internalName;
     }
@@ -108,7 +107,7 @@ namespace RoR2
         public static PickupDef GetPickupDef(PickupIndex pickupIndex)
         {
             var item = ItemCatalog.GetItemDef((ItemIndex)pickupIndex.value);
-            return item ? new PickupDef { pickupIndex = pickupIndex, itemIndex = item.itemIndex, nameToken = item.nameToken, internalName = "ItemIndex." + item.name } : null;
+            return item ? new PickupDef { itemIndex = item.itemIndex, nameToken = item.nameToken, internalName = "ItemIndex." + item.name } : null;
         }
     }
 

@@ -276,7 +276,7 @@ namespace UnityEngine
 
     public static class LayerMask
     {
-        public static int NameToLayer(string layerName) => layerName == "World" ? 11 : layerName == "Default" ? 0 : -1;
+        public static int NameToLayer(string layerName) => layerName == "World" ? 11 : -1;
     }
 
     public static class Physics
@@ -314,8 +314,7 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture;
-        public Rect rect;
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture };
     }
 
     public static class ImageConversion

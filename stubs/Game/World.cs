@@ -107,7 +107,7 @@ namespace RoR2
         public static LocalUser GetFirstLocalUser() => _first;
     }
 
-    public enum TeamIndex { None = -1, Neutral, Player, Monster }
+    public enum TeamIndex { Neutral, Player, Monster }
 
     [Flags]
     public enum DamageType : uint { Generic = 0 }
