@@ -103,7 +103,7 @@ namespace RoR2
     {
         public static PickupIndex FindPickupIndex(ItemIndex itemIndex) => ItemCatalog.GetItemDef(itemIndex) ? new PickupIndex((int)itemIndex) : PickupIndex.none;
         internal static PickupIndex FindPickupIndex(string internalName) =>
-            ItemCatalog.allItemDefs.Where(item => "ItemIndex." + item.name == internalName).Select(item => new PickupIndex((int)item.itemIndex)).DefaultIfEmpty(PickupIndex.none).First();
+            ItemCatalog.allItemDefs.Select(item => FindPickupIndex(item.itemIndex)).Where(pickup => GetPickupDef(pickup).internalName == internalName).DefaultIfEmpty(PickupIndex.none).First();
         public static PickupDef GetPickupDef(PickupIndex pickupIndex)
         {
             var item = ItemCatalog.GetItemDef((ItemIndex)pickupIndex.value);

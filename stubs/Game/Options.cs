@@ -25,6 +25,9 @@ namespace RiskOfOptions
         internal static readonly Dictionary<string, Mod> mods = new Dictionary<string, Mod>();
         static GameObject _panel;
 
+        static IEnumerable<BaseOption> AllOptions => mods.Values.SelectMany(mod => mod.options);
+        static ModSettingsBool Control(CheckBoxOption option) => _panel.GetComponents<ModSettingsBool>().First(control => control.option == option);
+
         static Mod Get(string modGuid, string modName)
         {
             if (!mods.TryGetValue(modGuid, out var mod)) mods[modGuid] = mod = new Mod();
@@ -46,7 +49,7 @@ namespace RiskOfOptions
             if (_panel) Object.Destroy(_panel);
             if (args.Count > 0 && args[0] == "close") { Debug.Log("Mod Options closed."); return; }
             _panel = new GameObject("Mod Options panel");
-            foreach (var option in mods.Values.SelectMany(mod => mod.options).OfType<CheckBoxOption>())
+            foreach (var option in AllOptions.OfType<CheckBoxOption>())
             {
                 var control = _panel.AddComponent<ModSettingsBool>();
                 control.settingToken = option.Identifier;
@@ -59,11 +62,11 @@ namespace RiskOfOptions
         [ConCommand(commandName = "mod_option", helpText = "mod_option \"<option name>\" [true|false]. Set a checkbox (toggle without a value) or press a button in Mod Options.")]
         static void UseOption(ConCommandArgs args)
         {
-            var option = mods.Values.SelectMany(mod => mod.options).FirstOrDefault(candidate => candidate.Name == args[0]);
+            var option = AllOptions.FirstOrDefault(candidate => candidate.Name == args[0]);
             if (option is GenericButtonOption button) button.onButtonPressed();
             else if (option is CheckBoxOption checkBox)
             {
-                var control = _panel ? _panel.GetComponents<ModSettingsBool>().First(candidate => candidate.option == checkBox) : null;
+                var control = _panel ? Control(checkBox) : null;
                 bool value = args.Count > 1 ? bool.Parse(args[1]) : !(control ? control.shown : checkBox.entry.Value);
                 if (control) control.SubmitValue(value);
                 else checkBox.entry.Value = value;
@@ -74,13 +77,12 @@ namespace RiskOfOptions
 
         static void PrintPanel()
         {
-            var controls = _panel.GetComponents<ModSettingsBool>();
             foreach (var mod in mods.Values)
             {
                 Debug.Log($"Mod Options: {mod.name} - {mod.description} Icon: {(mod.icon ? mod.icon.texture.width + "x" + mod.icon.texture.height : "none")}.");
                 foreach (var option in mod.options)
                     Debug.Log($"  [{option.Category}] {option.Name}: " + (option is CheckBoxOption checkBox
-                        ? (controls.First(control => control.option == checkBox).shown ? "on" : "off")
+                        ? (Control(checkBox).shown ? "on" : "off")
                         : "button \"" + ((GenericButtonOption)option).buttonText + "\""));
             }
         }
