@@ -30,6 +30,7 @@ namespace AqueductGreens.Tests
 
         internal string Log => _log.ToString();
         internal static string Config => File.ReadAllText(ConfigPath);
+        internal static string GreenEntries => Config.Split("[Allowed green items]")[1];
 
         /// Submits each line to the console and runs frames after it; returns what was logged.
         internal string Run(params string[] lines)

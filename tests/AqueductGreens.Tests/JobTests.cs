@@ -27,7 +27,7 @@ namespace AqueductGreens.Tests
             Assert.Contains("Quality detected: False.", game.Log);
             foreach (var line in new[] { "[General]", "Enabled = true", "[Testing]", "Enable test commands = false", "Log base item rolls = false" })
                 Assert.Contains(line, GameHost.Config);
-            var greens = GameHost.Config.Split("[Allowed green items]")[1];
+            var greens = GameHost.GreenEntries;
             Assert.Equal(new[] { "ChainLightning", "Feather", "FireRing", "IceRing", "Missile", "RegeneratingScrap", "Seed", "SprintOutOfCombat" },
                 Regex.Matches(greens, @"^(\w+) = true", RegexOptions.Multiline).Select(match => match.Groups[1].Value).OrderBy(name => name, System.StringComparer.Ordinal));
             var panel = game.Run("mod_options");
@@ -69,9 +69,9 @@ namespace AqueductGreens.Tests
             using var game = new GameHost();
             game.Run("mod_options");
             Assert.Equal(8, Count(game.Run(BlacklistAll), @"\[Allowed green items\] [^:]+: off"));
-            Assert.Equal(8, Count(GameHost.Config.Split("[Allowed green items]")[1], @"\w+ = false"));
+            Assert.Equal(8, Count(GameHost.GreenEntries, @"\w+ = false"));
             Assert.Equal(8, Count(game.Run("mod_option \"Allow all greens\""), @"\[Allowed green items\] [^:]+: on"));
-            Assert.Equal(8, Count(GameHost.Config.Split("[Allowed green items]")[1], @"\w+ = true"));
+            Assert.Equal(8, Count(GameHost.GreenEntries, @"\w+ = true"));
             game.Run("mod_option Enabled false");
             Assert.Contains("Enabled = false", GameHost.Config);
         }
