@@ -707,7 +707,7 @@ namespace AqueductGreens
             // Set before the coroutine starts so that a second command is refused. GuardTest
             // clears it when the coroutine finishes or fails.
             Instance._testCycleRunning = true;
-            Say("Version 1.0.8: loading native guardians for a spawn-only test.");
+            Say($"Version {PluginVersion}: loading native guardians for a spawn-only test.");
             Instance.StartCoroutine(Instance.GuardTest(Instance.SpawnAfterLoading(player, PairCount(args))));
         }
 
