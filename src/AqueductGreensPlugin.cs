@@ -645,8 +645,7 @@ namespace AqueductGreens
         {
             // The command sender's body is used first, then the local sender's cached body, then
             // the first local user's body.
-            var viaSender = args.senderBody;
-            if (viaSender) return viaSender;
+            if (args.senderBody) return args.senderBody;
             if (args.localUserSender != null && args.localUserSender.cachedBody)
                 return args.localUserSender.cachedBody;
             return LocalUserManager.GetFirstLocalUser()?.cachedBody;
