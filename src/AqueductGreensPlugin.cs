@@ -60,7 +60,7 @@ namespace AqueductGreens
         /// Looked up once by name so that ScopedFieldOverride can swap the droplet's private
         /// generator for each guardian drop.
         /// </summary>
-        private static readonly FieldInfo TestDropRngField = typeof(MasterDropDroplet)
+        private static readonly FieldInfo DropRngField = typeof(MasterDropDroplet)
             .GetField("rng", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
         private readonly List<CharacterMaster> _testMasters = new List<CharacterMaster>();
         private readonly List<AsyncOperationHandle<GameObject>> _guardianAssetHandles = new List<AsyncOperationHandle<GameObject>>();
@@ -341,7 +341,7 @@ namespace AqueductGreens
                 // Test guardians get the test stream swapped into the droplet's rng field, on the
                 // server only. C# allows a using statement on null and simply skips disposal.
                 using (NetworkServer.active && _activeTestLoot
-                    ? new ScopedFieldOverride<Xoroshiro128Plus>(self, TestDropRngField, _testRewardRandom.Get(Run.instance.seed)) : null)
+                    ? new ScopedFieldOverride<Xoroshiro128Plus>(self, DropRngField, _testRewardRandom.Get(Run.instance.seed)) : null)
                     DropGuardianItemsCore(orig, self, marker);
             }
             finally { _activeTestLoot = previousLoot; }
@@ -418,7 +418,7 @@ namespace AqueductGreens
                 // swapped in the test stream for them.
                 using (isTestGuardian
                     ? null
-                    : new ScopedFieldOverride<Xoroshiro128Plus>(self, TestDropRngField, _naturalRewardRandom.Get(Run.instance.seed)))
+                    : new ScopedFieldOverride<Xoroshiro128Plus>(self, DropRngField, _naturalRewardRandom.Get(Run.instance.seed)))
                     orig(self);
             }
             finally
@@ -1093,7 +1093,7 @@ namespace AqueductGreens
             _testLootTrays.Clear();
         }
 
-        internal void VerifyTestRewardRng(Xoroshiro128Plus actual)
+        internal void VerifyRewardRng(Xoroshiro128Plus actual)
         {
             // Outside a test drop, the call is treated as a natural guardian check.
             if (!_activeTestLoot) { VerifyNaturalRewardRng(actual); return; }

@@ -19,7 +19,7 @@ namespace AqueductGreens
             // An empty table returns none before the rng is checked or advanced, so an empty pool
             // consumes no random numbers.
             if (Choices.Count == 0) return UniquePickup.none;
-            AqueductGreensPlugin.Instance?.VerifyTestRewardRng(rng);
+            AqueductGreensPlugin.Instance?.VerifyRewardRng(rng);
             // RangeInt's upper bound is exclusive, so every index from 0 to Count - 1 can be
             // picked.
             var pickup = Choices[rng.RangeInt(0, Choices.Count)];
@@ -31,7 +31,7 @@ namespace AqueductGreens
         {
             // CombatDirector.DirectorRewardDropHandler touches only the first returned item.
             // Returning every remaining option here creates phantom extra Item Quality shrines.
-            AqueductGreensPlugin.Instance?.VerifyTestRewardRng(rng);
+            AqueductGreensPlugin.Instance?.VerifyRewardRng(rng);
             // Work on a copy so the draws below remove picks without shrinking Choices itself.
             // Each pick is removed, so results are distinct; the loop stops at desiredCount or
             // when the pool runs out, whichever is first.
