@@ -270,7 +270,7 @@ namespace AqueductGreens
             var fire = RoR2Content.Items.FireRing;
             var ice = RoR2Content.Items.IceRing;
             if (!fire || !ice || !Run.instance) return true;
-            var miniBossProgress = UnlockableCatalog.GetUnlockableDef("Items.ElementalRings");
+            var elementalRings = UnlockableCatalog.GetUnlockableDef("Items.ElementalRings");
             var users = NetworkUser.readOnlyInstancesList;
             if (users.Count == 0) return true;
             foreach (var user in users)
@@ -278,11 +278,11 @@ namespace AqueductGreens
                 if (!user || user.unlockables == null) return true;
                 if (fire.unlockableDef && !user.unlockables.Contains(fire.unlockableDef)) return true;
                 if (ice.unlockableDef && !user.unlockables.Contains(ice.unlockableDef)) return true;
-                if (miniBossProgress && !user.unlockables.Contains(miniBossProgress)) return true;
+                if (elementalRings && !user.unlockables.Contains(elementalRings)) return true;
             }
             // Every user has every def that exists. Protection still stays on in the case where
             // none of the three unlockable defs exist.
-            return !fire.unlockableDef && !ice.unlockableDef && !miniBossProgress;
+            return !fire.unlockableDef && !ice.unlockableDef && !elementalRings;
         }
 
         private void RunStarted(Run run)
